@@ -921,9 +921,9 @@ namespace evrelia.Logic.Intercom2N
             string pass = Passwort.HasValue ? Passwort.Value : "";
             if (!string.IsNullOrEmpty(user))
             {
-                args.Append(" --anyauth -u \"" + Argument_value(user) + ":" + Argument_value(pass) + "\"");
+                args.Append(" --anyauth -u \"" + Argument_Maskieren(user) + ":" + Argument_Maskieren(pass) + "\"");
             }
-            args.Append(" \"" + Argument_value(url) + "\"");
+            args.Append(" \"" + Argument_Maskieren(url) + "\"");
 
             try
             {
@@ -967,7 +967,7 @@ namespace evrelia.Logic.Intercom2N
 
         // Maskiert einen Text für die Verwendung als Argument in einem String-Literal
         // der Argumentliste (Backslashes zuerst, dann Anführungszeichen escapen)
-        private static string Argument_value(string s)
+        private static string Argument_Maskieren(string s)
         {
             if (string.IsNullOrEmpty(s)) return "";
             return s.Replace("\\", "\\\\").Replace("\"", "\\\"");
